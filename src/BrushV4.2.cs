@@ -18,7 +18,7 @@ using Nova.DMLayer.Common;
 using Nova.SampleFrameWork.Common;
 using Nova.SampleFrameWork.Utilities;
 
-namespace FormatBrush
+namespace FormatBrush.FourthGen
 {
     public class BrushV4 : AbstractService<BrushV4>, IFormatBrush
     {
