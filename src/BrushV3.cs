@@ -90,9 +90,9 @@ namespace FormatBrush
                     }
                     Pencent?.Invoke(per, true);
                     var temppack = item as PackageRequestV3;
-                    // This compares ScanBoardIndex, not ScanboardAddr, so it only skips packages
-                    // whose index field holds that value.
-                    if (temppack.ScanBoardIndex == 0x10000A8 && !hasPowerOnCarrier)// 有上电传承载，新框架不支持只有开机传承载的
+                    // The power-on carrier command is found by its address; the second rule compares
+                    // ScanBoardIndex, so it only skips packages whose index field holds 46.
+                    if (temppack.ScanboardAddr == 0x10000A8 && !hasPowerOnCarrier)// 有上电传承载，新框架不支持只有开机传承载的
                     {
                         continue;
                     }
@@ -124,8 +124,8 @@ namespace FormatBrush
                         };
                         state = ScanBoardAccessor.SendScanBoardParameters.Instance.Accessor.SendBinData(GetBinPackage(buitem), false, equipments, isBroadCast);
                         // These two addresses are the firmware-reload commands added by ReadData;
-                        // after them the card is polled and the cabinet state is posted.
-                        if(temppack.ScanboardAddr == 0x01000080 || temppack.ScanboardAddr == 0x0100000B)
+                        // once they are sent the card is polled and the cabinet state is posted.
+                        if(state == PackageResult.RESULT_OK && (temppack.ScanboardAddr == 0x01000080 || temppack.ScanboardAddr == 0x0100000B))
                         {
                             Nova.SampleFrameWork.Common.NormalSingleton<ProtocalLibComomon.Logic.PollingScannerLogic>.Instance.CheckOneScannerState(40, 1000, 300, equipments[0]);
 
@@ -133,9 +133,8 @@ namespace FormatBrush
 
                             Singleton.NormalSingleton<SI.ControllerNetworkLayer.XxControllerCabinetController>.Instance.MxPostCabinetStateOp(Singleton.NormalSingleton<SI.ControllerMode.Equipment.SelectedEquipmentManager>.Instance.SelectedEquipmentList[0].IpAddress, 1);
                         }
-                        // && binds tighter than ||, so 0x01000080 always enters this wait and only
-                        // 0x0100000B is gated by IsUServer.
-                        if (temppack.ScanboardAddr == 0x01000080 || temppack.ScanboardAddr == 0x0100000B && !Singleton.NormalSingleton<SelectedEquipmentManager>.Instance.IsUServer)
+                        // Outside UServer both reload commands wait for the first target to return.
+                        if (state == PackageResult.RESULT_OK && (temppack.ScanboardAddr == 0x01000080 || temppack.ScanboardAddr == 0x0100000B) && !Singleton.NormalSingleton<SelectedEquipmentManager>.Instance.IsUServer)
                         {
                             bool haveOutCabinet = false;
                             var outcabinetList = Singleton.NormalSingleton<SI.ControllerNetworkLayer.XxControllerCabinetController>.Instance.GetCabinet(equipments[0].IpAddress);
@@ -176,8 +175,7 @@ namespace FormatBrush
                                 return false;
                             }
                         }
-                        // The send result is checked only after the reload wait, so a failed
-                        // firmware command still waits before reporting.
+                        // A failed send skips the reload wait above and is reported here.
                         if (state != PackageResult.RESULT_OK)//组点前数据写入有问题，设置失败直接返回
                         {
                             Controls.MessageBox.NovaMessageBox.Show(string.Format("格式刷参数失败,{0}", state), Controls.MessageBox.NovaMessageBoxImage.Error);
@@ -202,9 +200,13 @@ namespace FormatBrush
                     return false;
                 }
 
-                // Restores 0x10000C6; its result is not checked, so failure here still reports
-                // success.
+                // Restores 0x10000C6.
                 state = ScanBoardAccessor.SendScanBoardParameters.Instance.Accessor.SendBinData(GetBinPackage(new byte[] { 1 }, 0x10000C6, 50), false, equipments, isBroadCast);// 只传组点前的所有配置
+                if (state != PackageResult.RESULT_OK)
+                {
+                    Pencent?.Invoke(101, false);
+                    return false;
+                }
             }
             catch (ReadWriteException ex)
             {
@@ -261,7 +263,7 @@ namespace FormatBrush
                 foreach (IPackage item in packages)
                 {
                     var temppack = item as PackageRequestV3;
-                    if (temppack.ScanBoardIndex == 0x10000A8 && !hasPowerOnCarrier)// 有上电传承载，新框架不支持只有开机传承载的
+                    if (temppack.ScanboardAddr == 0x10000A8 && !hasPowerOnCarrier)// 有上电传承载，新框架不支持只有开机传承载的
                     {
                         continue;
                     }
@@ -317,6 +319,13 @@ namespace FormatBrush
         public List<IPackage> ReadData(AbstractEquipment equipment, Action<double, bool> Pencent)
         {
             var packages = ReadConfigFile();
+            if (packages.Item1 == null)
+            {
+                Pencent?.Invoke(100, false);
+                ThreadNewUtils.Delay(100, 20);
+                Pencent?.Invoke(101, false);
+                return null;
+            }
 
             double per = 0;
             // Two extra steps are reserved for the checksum reads after the file-listed blocks.
@@ -569,6 +578,7 @@ namespace FormatBrush
             }
             catch
             {
+                return (null, null);
             }
 
             return (packet, singlelyPackets);

@@ -149,6 +149,13 @@ namespace FormatBrush.FourthGen
         {
 
             var tuplePackageRequest = this.ReadConfigFile();
+            if (tuplePackageRequest.Item1 == null)
+            {
+                if (Pencent == null) { } else Pencent(100, false);
+                ThreadNewUtils.Delay(100, 20);
+                if (Pencent == null) { } else Pencent(101, false);
+                return null;
+            }
             var packages1 = tuplePackageRequest.Item1;
 
             // With no blocks to read, this is infinity, but the loop does not run and no progress
@@ -233,7 +240,7 @@ namespace FormatBrush.FourthGen
                 }
             }
             catch
-            { }
+            { return (null, null); }
             return (packages, packages2);
         }
 

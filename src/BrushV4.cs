@@ -65,13 +65,12 @@ namespace FormatBrush
                         Timeout = temppack.Timeout,
                         ModelID = temppack.ModelID
                     };
-                    // This raises SleepTime on the source package, not on buitem, which was
-                    // already copied, so the sent packet keeps its own value.
+                    // Outside UServer the sent packet waits at least 500 ms.
                     if (!Singleton.NormalSingleton<SelectedEquipmentManager>.Instance.IsUServer)
                     {
                         if (temppack.SleepTime < 500)
                         {
-                            temppack.SleepTime = 500;
+                            buitem.SleepTime = 500;
                         }
                         var listPack = new List<PackageRequestV4>();
                         listPack.Add(buitem);
@@ -84,10 +83,10 @@ namespace FormatBrush
                         state = ScanBoardAccessor.SendScanBoardParameters.Instance.Accessor.SendBinDataV4(listPack, true, equipments[0], isBroadCast, true);
                     }
 
-                    // These two addresses trigger an extra flash write command and a reload wait
-                    // for the first target.
-                    if (temppack.ScanboardAddr == 0x01000040   //ICN2012
-                        || temppack.ScanboardAddr == 0x03000018)  // 类ICN2053  2022/9/19
+                    // Once sent, these two addresses trigger an extra flash write command and a
+                    // reload wait for the first target.
+                    if (state == PackageResult.RESULT_OK && (temppack.ScanboardAddr == 0x01000040   //ICN2012
+                        || temppack.ScanboardAddr == 0x03000018))  // 类ICN2053  2022/9/19
                     {
                         //发送写入FLASH指令  //电源EEPROM固件烧写使能 2019/3/7
                         EquipmentV4 equipmentV4 = equipments[0] as EquipmentV4;
@@ -116,7 +115,7 @@ namespace FormatBrush
                         Singleton.NormalSingleton<SI.ControllerNetworkLayer.XxControllerCabinetController>.Instance.MxPostCabinetStateOp(Singleton.NormalSingleton<SI.ControllerMode.Equipment.SelectedEquipmentManager>.Instance.SelectedEquipmentList[0].IpAddress, 1);
                     }
 
-                    if ((temppack.ScanboardAddr == 0x01000040  //ICN2012
+                    if (state == PackageResult.RESULT_OK && (temppack.ScanboardAddr == 0x01000040  //ICN2012
                         || temppack.ScanboardAddr == 0x03000018)    // 类ICN2053  2022/9/19
                             && !Singleton.NormalSingleton<SelectedEquipmentManager>.Instance.IsUServer)
                     {
@@ -163,7 +162,8 @@ namespace FormatBrush
                             return false;
                         }
                     }
-                    // As in the V3 path, the send result is checked only after the reload wait.
+                    // As in the V3 path, a failed send skips the flash command and reload wait and
+                    // is reported here.
                     if (state != PackageResult.RESULT_OK)//组点前数据写入有问题，设置失败直接返回
                     {
                         var message = $"格式刷参数失败(DataType:0x{temppack.ScanboardAddr.ToString("X4")},PackType:{state})";
@@ -232,6 +232,10 @@ namespace FormatBrush
                     return false;
                 }
                 PackageResult state = Adapter(SourceEquipment, equipments, isBroadCast);
+                if (state != PackageResult.RESULT_OK)
+                {
+                    return false;
+                }
                 // The loop sends the same command to the whole list once per target, so N targets
                 // get it N times.
                 foreach (var item in equipments)
@@ -336,6 +340,13 @@ namespace FormatBrush
         public List<IPackage> ReadData(AbstractEquipment equipment, Action<double, bool> Pencent)
         {
             var packages = ReadConfigFile();
+            if (packages.Item1 == null)
+            {
+                Pencent?.Invoke(100, false);
+                ThreadNewUtils.Delay(100, 10);
+                Pencent?.Invoke(101, false);
+                return null;
+            }
 
             double per = 0;
             double perValue = 100d / (packages.Item1.Count + 4);
@@ -529,9 +540,9 @@ namespace FormatBrush
             catch (Exception ex)
             {
 
-                // On error the lists parsed so far are still returned, so the caller may proceed
-                // with a partial set.
+                // On error no lists are returned, so the read fails.
                 NovaMessageBox.Show("读取过程异常" + ex.Message, Controls.MessageBox.NovaMessageBoxImage.Information);
+                return (null, null);
             }
 
             return (packet, singlelyPackets);

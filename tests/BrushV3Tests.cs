@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Nova.DMLayer.Common;
 using ProtocalLibComomon;
 using SI.ControllerMode;
 using ThirdGenProtocolLib;
@@ -62,13 +64,15 @@ namespace FormatBrush.Tests
         {
             var rig = SourceRig();
             var packages = BrushCommon.Instance.FormatBrush.ReadData(rig.Source, null);
+            // Byte 82 of the 0x2000000 block is not 3: the source has no power-on carrier.
+            packages.Add(new PackageRequestV3() { ScanboardAddr = 0x10000A8, DataThree = new byte[] { 1 } });
 
             Assert.True(BrushCommon.Instance.FormatBrush.BrushData(packages, rig.Targets, false, rig.Report));
 
             foreach (var target in new[] { rig.Target(0), rig.Target(1) })
             {
                 rig.AssertHolds(target, Areas);
-                Assert.Equal(new byte[] { 1 }, target.Read(0x10000C6, 1));
+                Assert.Equal(new byte[] { 1, 0 }, new[] { target.Read(0x10000C6, 1)[0], target.Read(0x10000A8, 1)[0] });
             }
             Assert.Equal((101, true), rig.Progress.Last());
         }
@@ -104,13 +108,17 @@ namespace FormatBrush.Tests
         }
 
         [Fact]
-        public void AFailedSourceReadGivesNull()
+        public void AFailedSourceOrConfigReadGivesNull()
         {
             var rig = SourceRig();
             rig.Source.Online = false;
 
             Assert.Null(BrushCommon.Instance.FormatBrush.ReadData(rig.Source, rig.Report));
             Assert.Equal((101, false), rig.Progress.Last());
+
+            rig.Source.Online = true;
+            ApplicationConstants.FormatBrushFolderPath = Directory.CreateTempSubdirectory().FullName;
+            Assert.Null(BrushCommon.Instance.FormatBrush.ReadData(rig.Source, rig.Report));
         }
 
         [Fact]

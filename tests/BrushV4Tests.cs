@@ -78,13 +78,17 @@ namespace FormatBrush.Tests
         }
 
         [Fact]
-        public void AFailedSourceReadGivesNull()
+        public void AFailedSourceOrConfigReadGivesNull()
         {
             var rig = SourceRig(EquipmentConnectionMode.Udp, false);
             rig.Source.Online = false;
 
             Assert.Null(BrushCommon.Instance.FormatBrush.ReadData(rig.Source, rig.Report));
             Assert.Equal((101, false), rig.Progress.Last());
+
+            rig.Source.Online = true;
+            ApplicationConstants.FormatBrushFolderPath = Directory.CreateTempSubdirectory().FullName;
+            Assert.Null(BrushCommon.Instance.FormatBrush.ReadData(rig.Source, rig.Report));
         }
 
         static Rig ScanBrushRig(int protocolVersion)
@@ -110,6 +114,9 @@ namespace FormatBrush.Tests
             Assert.Equal(new byte[2], rig.Target(1).Read(0x03000100, 2));
             // Protocol version 2 gets the 0x0019 command at its address 0, not the plain write.
             Assert.Equal(new byte[] { 1, 0 }, new[] { rig.Target(1).Read(0, 1)[0], rig.Target(1).Read(0x01000016, 1)[0] });
+
+            File.Delete(Path.Combine(ReaderData.ApplicationFolderPath, "ScanBrush.txt"));
+            Assert.False(BrushCommon.Instance.FormatBrush.BrushData(rig.Source, rig.Targets, false));
         }
 
         [Fact]

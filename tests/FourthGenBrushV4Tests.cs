@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Nova.DMLayer.Common;
 using ProtocalLibComomon;
 using SI.ControllerMode;
 using SI.ControllerMode.Status;
@@ -101,6 +103,10 @@ namespace FormatBrush.Tests
 
             Assert.Null(new FourthGen.BrushV4().ReadData(rig.Source, rig.Report));
             Assert.Equal((101, false), rig.Progress.Last());
+
+            rig.Source.Online = true;
+            ApplicationConstants.FormatBrushFolderPath = Directory.CreateTempSubdirectory().FullName;
+            Assert.Null(new FourthGen.BrushV4().ReadData(rig.Source, rig.Report));
         }
 
         [Fact]
