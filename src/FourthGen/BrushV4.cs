@@ -31,7 +31,7 @@ namespace FormatBrush.FourthGen
                 // Each block adds an equal share of the bar. For 4 blocks, the step is 25. The
                 // first report happens before any block is sent.
                 double gap = 100.0 / packages.Count();
-                if (Pencent == null) { } else Pencent(gap, true);
+                Pencent?.Invoke(gap, true);
                 PackageResult ret_re = PackageResult.NoSendData;
                 PackageRequestV4 ScanboardConfig = (PackageRequestV4)packages.Find(r => ((PackageRequestV4)r).TagAddr == 0xa0);
                 PackageRequestV4 LightGammaScanboardConfig = (PackageRequestV4)packages.Find(r => ((PackageRequestV4)r).TagAddr == 0x37);
@@ -56,7 +56,7 @@ namespace FormatBrush.FourthGen
                     // final report after all sends.
                     if (temp > 100)
                         temp = 99;
-                    if (Pencent == null) { } else Pencent(temp, true);
+                    Pencent?.Invoke(temp, true);
                     PackageRequestV4 package_v4 = (PackageRequestV4)package;
                     if (package_v4.TagAddr == 0xa3 && !isSsConfigData )
                         continue;
@@ -82,7 +82,7 @@ namespace FormatBrush.FourthGen
                         NovaMessageBox.Show(string.Format("格式刷参数失败,{0}", ret_re), NovaMessageBoxImage.Error);
                         // A value of 101 with false tells the caller the run has ended in failure.
                         // Success ends with 100 and then 101 with true.
-                        if (Pencent == null) { } else Pencent(101, false);
+                        Pencent?.Invoke(101, false);
                         return false;
                     }
                 }
@@ -94,18 +94,18 @@ namespace FormatBrush.FourthGen
             catch (ReadWriteException ex)
             {
                 NovaMessageBox.Show($"格式刷参数失败", NovaMessageBoxImage.Error);
-                if (Pencent == null) { } else Pencent(101, false);
+                Pencent?.Invoke(101, false);
                 return false;
             }
             catch (Exception ex)
             {
                 NovaMessageBox.Show("格式刷参数失败", NovaMessageBoxImage.Error);
-                if (Pencent == null) { } else Pencent(101, false);
+                Pencent?.Invoke(101, false);
                 return false;
             }
-            if (Pencent == null) { } else Pencent(100, true);
+            Pencent?.Invoke(100, true);
             ThreadNewUtils.Delay(100, 20);
-            if (Pencent == null) { } else Pencent(101, true);
+            Pencent?.Invoke(101, true);
             return true;
         }
 
@@ -151,9 +151,9 @@ namespace FormatBrush.FourthGen
             var tuplePackageRequest = this.ReadConfigFile();
             if (tuplePackageRequest.Item1 == null)
             {
-                if (Pencent == null) { } else Pencent(100, false);
+                Pencent?.Invoke(100, false);
                 ThreadNewUtils.Delay(100, 20);
-                if (Pencent == null) { } else Pencent(101, false);
+                Pencent?.Invoke(101, false);
                 return null;
             }
             var packages1 = tuplePackageRequest.Item1;
@@ -167,15 +167,15 @@ namespace FormatBrush.FourthGen
                 var tuple = ScanBoardAccessor.SendScanBoardParameters.Instance.Accessor.ReadData(package, false, equipment);
                 if (tuple.State == PackageResult.Success)
                 {
-                    if (Pencent == null) { } else Pencent(gap * index++, true);
+                    Pencent?.Invoke(gap * index++, true);
                     ((PackageRequestV4)package).DataFour = tuple.Data;
                 }
                 else
                 {
                     // 失败认为读数据完成
-                    if (Pencent == null) { } else Pencent(100, false);
+                    Pencent?.Invoke(100, false);
                     ThreadNewUtils.Delay(100, 20);
-                    if (Pencent == null) { } else Pencent(101, false);
+                    Pencent?.Invoke(101, false);
                     // One failed read abandons the whole read and returns null instead of a
                     // partial list, so callers must check for null before sending.
                     return null;
@@ -187,9 +187,9 @@ namespace FormatBrush.FourthGen
             // device, so they are sent last and keep their file values.
             tuplePackageRequest.Item1.AddRange(tuplePackageRequest.Item2);
 
-            if (Pencent == null) { } else Pencent(100, true);
+            Pencent?.Invoke(100, true);
             ThreadNewUtils.Delay(100, 20);
-            if (Pencent == null) { } else Pencent(101, true);
+            Pencent?.Invoke(101, true);
             return tuplePackageRequest.Item1;
         }
 
