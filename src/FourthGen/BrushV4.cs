@@ -71,7 +71,7 @@ namespace FormatBrush.FourthGen
                         // light gamma enabled.
                         int l_x = ScanboardConfig.DataFour[0x17] | (ScanboardConfig.DataFour[0x18]<<8);
                         int l_y = ScanboardConfig.DataFour[0x19] | (ScanboardConfig.DataFour[0x1a]<<8);
-                        ((PackageRequestV4)package).SleepTime = ((l_x * l_y) * 16 / 65535 * 380 + ((int)((l_x * l_y) * 16 / 255 * 0.3))) / 4;
+                        package_v4.SleepTime = ((l_x * l_y) * 16 / 65535 * 380 + ((int)((l_x * l_y) * 16 / 255 * 0.3))) / 4;
                         //设置等待时间
                     }
                     // Each block waits up to 30000 for the device to reply. The first result other
@@ -91,13 +91,13 @@ namespace FormatBrush.FourthGen
                 XxControllerCabinetController.Instance.MxPostCabinetStateOp(SelectedEquipmentManager.Instance.SelectedEquipmentList[0].IpAddress, (uint)CarbinetMode.Broadcast);
 
             }
-            catch (ReadWriteException ex)
+            catch (ReadWriteException)
             {
-                NovaMessageBox.Show($"格式刷参数失败", NovaMessageBoxImage.Error);
+                NovaMessageBox.Show("格式刷参数失败", NovaMessageBoxImage.Error);
                 Pencent?.Invoke(101, false);
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 NovaMessageBox.Show("格式刷参数失败", NovaMessageBoxImage.Error);
                 Pencent?.Invoke(101, false);
@@ -156,13 +156,12 @@ namespace FormatBrush.FourthGen
                 Pencent?.Invoke(101, false);
                 return null;
             }
-            var packages1 = tuplePackageRequest.Item1;
 
             // With no blocks to read, this is infinity, but the loop does not run and no progress
             // is reported from it.
-            double gap = 100.0 / packages1.Count;
+            double gap = 100.0 / tuplePackageRequest.Item1.Count;
             int index = 1;
-            foreach (var package in packages1)
+            foreach (var package in tuplePackageRequest.Item1)
             {
                 var tuple = ScanBoardAccessor.SendScanBoardParameters.Instance.Accessor.ReadData(package, false, equipment);
                 if (tuple.State == PackageResult.Success)
@@ -198,7 +197,7 @@ namespace FormatBrush.FourthGen
 
         private (List<IPackage>, List<IPackage>) ReadConfigFile()
         {
-            var fileName = Path.Combine(ApplicationConstants.FormatBrushFolderPath, $"V4.txt");
+            var fileName = Path.Combine(ApplicationConstants.FormatBrushFolderPath, "V4.txt");
             List<IPackage> packages = new List<IPackage>();
             List<IPackage> packages2 = new List<IPackage>();
             try
