@@ -32,7 +32,7 @@ namespace FormatBrush.FourthGen
                 // first report happens before any block is sent.
                 double gap = 100.0 / packages.Count();
                 Pencent?.Invoke(gap, true);
-                PackageResult ret_re = PackageResult.NoSendData;
+                PackageResult state = PackageResult.NoSendData;
                 PackageRequestV4 ScanboardConfig = (PackageRequestV4)packages.Find(r => ((PackageRequestV4)r).TagAddr == 0xa0);
                 PackageRequestV4 LightGammaScanboardConfig = (PackageRequestV4)packages.Find(r => ((PackageRequestV4)r).TagAddr == 0x37);
                 bool isSsConfigData = false;
@@ -76,10 +76,10 @@ namespace FormatBrush.FourthGen
                     }
                     // Each block waits up to 30000 for the device to reply. The first result other
                     // than Success stops the whole transfer, so later blocks are never sent.
-                    ret_re = SendScanBoardParameters.Instance.Accessor.SendData(package, false, equipments, isBroadCast, 30000);
-                    if (ret_re != PackageResult.Success)
+                    state = SendScanBoardParameters.Instance.Accessor.SendData(package, false, equipments, isBroadCast, 30000);
+                    if (state != PackageResult.Success)
                     {
-                        NovaMessageBox.Show(string.Format("格式刷参数失败,{0}", ret_re), NovaMessageBoxImage.Error);
+                        NovaMessageBox.Show(string.Format("格式刷参数失败,{0}", state), NovaMessageBoxImage.Error);
                         // A value of 101 with false tells the caller the run has ended in failure.
                         // Success ends with 100 and then 101 with true.
                         Pencent?.Invoke(101, false);
@@ -116,14 +116,14 @@ namespace FormatBrush.FourthGen
                 // ReadData returns null if any read fails; the loop below then throws, and the
                 // general catch reports the failure.
                 List<IPackage> packages = ReadData(SourceEquipment, null);
-                PackageResult ret_re = PackageResult.NoSendData;
+                PackageResult state = PackageResult.NoSendData;
 
                 foreach (var package in packages)
                 {
-                    ret_re = SendScanBoardParameters.Instance.Accessor.SendData(package, false, equipments, isBroadCast, 30000);
-                    if (ret_re != PackageResult.Success)
+                    state = SendScanBoardParameters.Instance.Accessor.SendData(package, false, equipments, isBroadCast, 30000);
+                    if (state != PackageResult.Success)
                     {
-                        NovaMessageBox.Show(string.Format("格式刷参数失败,{0}", ret_re), NovaMessageBoxImage.Error);
+                        NovaMessageBox.Show(string.Format("格式刷参数失败,{0}", state), NovaMessageBoxImage.Error);
                         return false;
                     }
                 }
@@ -199,7 +199,7 @@ namespace FormatBrush.FourthGen
         {
             var fileName = Path.Combine(ApplicationConstants.FormatBrushFolderPath, "V4.txt");
             List<IPackage> packages = new List<IPackage>();
-            List<IPackage> packages2 = new List<IPackage>();
+            List<IPackage> fixedPackages = new List<IPackage>();
             try
             {
                 string[] configLines = File.ReadAllLines(fileName);
@@ -230,7 +230,7 @@ namespace FormatBrush.FourthGen
                             datas[index] = byte.Parse(dataStrings[index], NumberStyles.HexNumber);
                         }
                         packageRequest.DataFour = datas;
-                        packages2.Add(packageRequest);
+                        fixedPackages.Add(packageRequest);
                     }
                     else
                     {
@@ -240,7 +240,7 @@ namespace FormatBrush.FourthGen
             }
             catch
             { return (null, null); }
-            return (packages, packages2);
+            return (packages, fixedPackages);
         }
 
 
