@@ -473,9 +473,9 @@ namespace FormatBrush
             finalpackages.Add(crcpack);
             finalpackages.Add(new PackageRequestV3() { DataThree = new byte[] { (byte)equipment.ModelId, (byte)(equipment.ModelId >> 8) }, ScanboardAddr = 0x100000C, Timeout = 40000, AfterTimeout = 2000 });
             finalpackages.Add(testcrcpack2);
-            finalpackages.Add(new PackageRequestV3() { DataThree = new byte[] { (byte)0x05 }, ScanboardAddr = 0x10000A2, Timeout = 10000, AfterTimeout = 2000 });
+            finalpackages.Add(new PackageRequestV3() { DataThree = new byte[] { 0x05 }, ScanboardAddr = 0x10000A2, Timeout = 10000, AfterTimeout = 2000 });
             finalpackages.Add(testcrcpack1);
-            finalpackages.Add(new PackageRequestV3() { DataThree = new byte[] { (byte)0x05 }, ScanboardAddr = 0x1000089, Timeout = 10000, AfterTimeout = 2000 });
+            finalpackages.Add(new PackageRequestV3() { DataThree = new byte[] { 0x05 }, ScanboardAddr = 0x1000089, Timeout = 10000, AfterTimeout = 2000 });
             finalpackages.Add(new PackageRequestV3() { DataThree = new byte[1], ScanboardAddr = 0x1000080, Timeout = 40000, AfterTimeout = 2000 });
             finalpackages.Add(new PackageRequestV3() { DataThree = new byte[1], ScanboardAddr = 0x100000B, Timeout = 20000, AfterTimeout = 2000 });
             // packages.Item1 holds the blocks filled by the reads above; Item2 holds fixed
@@ -585,7 +585,7 @@ namespace FormatBrush
         }
         private PackageRequestV3 GetPackage(byte[] data, uint tag, int sleepTime = 0, int timeout = 0, int afterTimeOut = 0, int scanboardindex = 0)
         {
-            PackageRequestV3 InputPackage = new PackageRequestV3()
+            return new PackageRequestV3()
             {
                 DataThree = data,
                 ScanboardAddr = tag,
@@ -594,7 +594,6 @@ namespace FormatBrush
                 ScanBoardIndex = scanboardindex,
                 AfterTimeout = afterTimeOut
             };
-            return InputPackage;
         }
         /// <summary>
         /// The bin page replaces the raw data, so DataThree holds the framed form after this call.

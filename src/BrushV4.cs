@@ -289,12 +289,7 @@ namespace FormatBrush
         /// </summary>
         private PackageResult Adapter(AbstractEquipment SourceEquipment, List<AbstractEquipment> equipments, bool isBroadCast)
         {
-            List<string> readList = new List<string>()
-            {
-                ReaderData.ApplicationFolderPath,
-                "ScanBrush.txt",
-            };
-            var path = Path.Combine(readList.ToArray());
+            var path = Path.Combine(ReaderData.ApplicationFolderPath, "ScanBrush.txt");
             var stateConfig = ScanBrushPackageFactory.CreateAdapter(ScanBrushPackageType.Config).SetFilePath(path).DoInit();
             if (stateConfig == PackageResult.RESULT_OK)
             {
@@ -316,7 +311,7 @@ namespace FormatBrush
                         List<IScanBrushCreator> pack = ScanBrushPackageFactory.Instance.CreatePackages(SourceEquipment);
 
                         //第三步连读
-                        var state = ScanBoardAccessor.SendScanBoardParameters.Instance.Accessor.SendBinDataV4((equipments[0] as EquipmentV4).ProtocolVeir == 0x02 ? ScanBoardAccessor.BinOpreationV4.ReadPackages(pack) : ScanBoardAccessor.BinOpreationV4.ReadPackages(pack, SourceEquipment.ModelId), true, equipments[0], isBroadCast, false, 30000, false);
+                        var state = ScanBoardAccessor.SendScanBoardParameters.Instance.Accessor.SendBinDataV4(equipmentV4.ProtocolVeir == 0x02 ? ScanBoardAccessor.BinOpreationV4.ReadPackages(pack) : ScanBoardAccessor.BinOpreationV4.ReadPackages(pack, SourceEquipment.ModelId), true, equipments[0], isBroadCast, false, 30000, false);
                         if (state != PackageResult.RESULT_OK)
                         {
                             return state;
@@ -549,7 +544,7 @@ namespace FormatBrush
         }
         private PackageRequestV4 GetPackage(byte[] data, uint tag, int sleepTime = 0, int timeout = 0, int afterTimeOut = 0, int scanboardindex = 0)
         {
-            PackageRequestV4 InputPackage = new PackageRequestV4()
+            return new PackageRequestV4()
             {
                 DataThree = data,
                 ScanboardAddr = tag,
@@ -558,7 +553,6 @@ namespace FormatBrush
                 ScanBoardIndex = scanboardindex,
                 AfterTimeout = afterTimeOut
             };
-            return InputPackage;
         }
         private PackageRequestV4 GetBinPackage(byte[] data, uint tag, int sleepTime = 0, int timeout = 0, int afterTimeOut = 0, int scanboardindex = 0)
         {
